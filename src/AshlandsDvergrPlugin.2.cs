@@ -552,7 +552,7 @@ namespace AshlandsDvergrMod
                 return false;
             }
             var ch = go.GetComponent<Character>();
-            if (ch != null && ch.m_faction == Character.Faction.Dvergr)
+            if (ch != null && ch.m_faction == Character.Faction.Dverger)
             {
                 return true;
             }
@@ -605,7 +605,7 @@ namespace AshlandsDvergrMod
                 return false;
             }
 
-            bool looksLikeDvergr = ch.m_faction == Character.Faction.Dvergr
+            bool looksLikeDvergr = ch.m_faction == Character.Faction.Dverger
                 || ch.gameObject.name.IndexOf("Dverger", StringComparison.OrdinalIgnoreCase) >= 0
                 || ch.gameObject.name.IndexOf("Dvergr", StringComparison.OrdinalIgnoreCase) >= 0;
             if (!looksLikeDvergr)
@@ -656,7 +656,7 @@ namespace AshlandsDvergrMod
             }
 
             // Ashlands: regular Dvergrs we swap at spawners, plus Ashlands mages, stars, and rangers.
-            bool looksLikeDvergr = ch.m_faction == Character.Faction.Dvergr
+            bool looksLikeDvergr = ch.m_faction == Character.Faction.Dverger
                 || ch.gameObject.name.IndexOf("Dverger", StringComparison.OrdinalIgnoreCase) >= 0
                 || ch.gameObject.name.IndexOf("Dvergr", StringComparison.OrdinalIgnoreCase) >= 0;
             if (!looksLikeDvergr)
