@@ -158,7 +158,7 @@ public static class GameContent
         Creature("DvergerMage", Character.Faction.Dverger, 600f, dvergerController, "8c3b1095f7874dc469e0e324a6fb82d7", "DvergerMageFire_fireball", "DvergerMageIce_icebolt");
         Creature("DvergerMageFire", Character.Faction.Dverger, 600f, dvergerController, "1ed38d388ceda5f4e89f5be4d1768fab", "DvergerMageFire_fireball", "DvergerMageFire_clusterbomb");
         Creature("DvergerMageIce", Character.Faction.Dverger, 600f, dvergerController, "8ad104a536dd94d4bb764f8a9f3d8ee7", "DvergerMageIce_icebolt");
-        Creature("DvergerMageSupport", Character.Faction.Dverger, 1100f, dvergerController, "c0e85e3d180619047bdf97cd98271a4d", "DvergerMageSupport_heal", "DvergerMageSupport_buff", "Dverger_Mistile");
+        Creature("DvergerMageSupport", Character.Faction.Dverger, 600f, dvergerController, "c0e85e3d180619047bdf97cd98271a4d", "DvergerMageSupport_heal", "DvergerMageSupport_buff", "Dverger_Mistile");
         var playerController = new RuntimeAnimatorController("Player", Clip("FrostShield", 1.2f, true), Clip("Idle", 2f, true));
         Creature("Player", Character.Faction.Players, 50f, playerController, "3cc4f440c0f1043fc9f35cc14d2699cd");
         Creature("Lox", Character.Faction.PlainsMonsters, 1000f, null, null);
