@@ -205,6 +205,7 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     private ZDO m_zdo;
+    internal bool m_destroyZdo;
 
     private void Awake()
     {
@@ -214,10 +215,12 @@ public class ZNetView : MonoBehaviour
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
+    /// <summary>The ZDO leaves the world with the object, when it was destroyed as a world object.</summary>
     private void OnDestroy()
     {
         if (m_zdo == null) return;
         ZNetScene.instance?.RemoveInstance(m_zdo);
+        if (m_destroyZdo) ZDOMan.instance?.DestroyZDO(m_zdo);
     }
 
     public bool IsValid() => m_zdo != null;
@@ -282,15 +285,11 @@ public class ZNetScene : MonoBehaviour
         return view != null ? view.gameObject : null;
     }
 
+    /// <summary>Removes the object at the end of the frame, and its ZDO with it.</summary>
     public void Destroy(GameObject go)
     {
         var view = go.GetComponent<ZNetView>();
-        var zdo = view != null ? view.GetZDO() : null;
-        if (zdo != null)
-        {
-            RemoveInstance(zdo);
-            ZDOMan.instance?.DestroyZDO(zdo);
-        }
+        if (view != null) view.m_destroyZdo = true;
         UnityEngine.Object.Destroy(go);
     }
 }
