@@ -70,16 +70,16 @@ while (true)
     last = now;
 
     bool quit = false;
-    while (lines.TryTake(out var line))
+    while (!quit && lines.TryTake(out var line))
     {
-        if (line.Trim() == "quit") { quit = true; break; }
-        if (line.Trim() == "logout") { SceneManager.LoadScene("start"); continue; }
-        if (line.EndsWith("\t"))
+        lock (EngineLoop.FrameLock)
         {
-            System.Console.Out.WriteLine(string.Join(" ", Console.instance.TabComplete(line.TrimEnd('\t'))));
-            continue;
+            if (line.Trim() == "quit") quit = true;
+            else if (line.Trim() == "logout") SceneManager.LoadScene("start");
+            else if (line.EndsWith("\t"))
+                System.Console.Out.WriteLine(string.Join(" ", Console.instance.TabComplete(line.TrimEnd('\t'))));
+            else Console.instance.Submit(line);
         }
-        Console.instance.Submit(line);
     }
     if (quit || (lines.IsCompleted && !selfCheck)) break;
     Thread.Sleep(15);

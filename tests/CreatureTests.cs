@@ -3,10 +3,6 @@
  * console or appear in the world, and frames run. Then the rules they rest on: region
  * classification, the two ten-slot decks, the level roll, the weapon mapping, the missing-health
  * bonus and styling passes that add nothing twice.
- *
- * The plugin reloads its config file on the file watcher's own thread and restyles live creatures
- * from there, so these tests pause the watcher while they change settings and drive frames; every
- * setting is back at its default before the watcher resumes.
  */
 using System;
 using System.IO;
@@ -17,7 +13,7 @@ using UnityEngine;
 using Xunit;
 
 [Collection("Game")]
-public class CreatureTests : IDisposable
+public class CreatureTests
 {
     private static readonly Vector3 DeepNorth = new Vector3(0f, ZoneSystem.GroundLevel, 8000f);
     private static readonly Vector3 Meadows = new Vector3(0f, ZoneSystem.GroundLevel, 0f);
@@ -27,18 +23,8 @@ public class CreatureTests : IDisposable
     public CreatureTests(GameHost game)
     {
         m_game = game;
-        Watcher.EnableRaisingEvents = false;
         m_game.World();
     }
-
-    public void Dispose()
-    {
-        m_game.Defaults();
-        Watcher.EnableRaisingEvents = true;
-    }
-
-    private static FileSystemWatcher Watcher =>
-        (FileSystemWatcher)AccessTools.Field(typeof(AshlandsDvergrPlugin), "_configFileWatcher").GetValue(null);
 
     /// <summary>The creature of that prefab spawned last.</summary>
     private static Humanoid Newest(string prefab) =>

@@ -2,6 +2,8 @@
  * Test helpers. GameHost loads the plugin once per test process through the Chainloader
  * stand-in, in a fresh game folder, and drives the stand-in game's frames; every test class is in
  * the one "Game" collection, so tests run one at a time against the plugin's per-process statics.
+ * The plugin's config-file watcher reloads on its own thread, so it is off except in the tests
+ * that need it (WatchConfigFile).
  * HostProcess starts the built example host as a child process for the multi-process jobs.
  */
 using System;
@@ -33,8 +35,12 @@ public sealed class GameHost
         Paths.GameRootPath = Root;
         GameContent.RegisterScenes();
         Chainloader.LoadPlugins(typeof(AshlandsDvergrPlugin).Assembly);
+        WatchConfigFile(false);
         SceneManager.LoadScene("start");
     }
+
+    public static void WatchConfigFile(bool on) =>
+        ((FileSystemWatcher)HarmonyLib.AccessTools.Field(typeof(AshlandsDvergrPlugin), "_configFileWatcher").GetValue(null)).EnableRaisingEvents = on;
 
     public string ConfigPath => AshlandsDvergrPlugin.Instance.Config.ConfigFilePath;
 
