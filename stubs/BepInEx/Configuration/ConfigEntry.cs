@@ -22,22 +22,25 @@ namespace BepInEx.Configuration
             get { return _value; }
             set
             {
-                T clamped = ClampValue(value);
-                if (EqualityComparer<T>.Default.Equals(_value, clamped))
-                    return;
-
-                _value = clamped;
-
-                try
+                lock (ConfigFile.SyncRoot)
                 {
-                    SettingChanged?.Invoke(this, EventArgs.Empty);
-                }
-                catch (Exception e)
-                {
-                    ConfigFile.Log.LogError("A SettingChanged handler for " + Definition + " threw: " + e);
-                }
+                    T clamped = ClampValue(value);
+                    if (EqualityComparer<T>.Default.Equals(_value, clamped))
+                        return;
 
-                OnSettingChanged(this);
+                    _value = clamped;
+
+                    try
+                    {
+                        SettingChanged?.Invoke(this, EventArgs.Empty);
+                    }
+                    catch (Exception e)
+                    {
+                        ConfigFile.Log.LogError("A SettingChanged handler for " + Definition + " threw: " + e);
+                    }
+
+                    OnSettingChanged(this);
+                }
             }
         }
 

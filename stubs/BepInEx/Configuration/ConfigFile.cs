@@ -55,6 +55,10 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
+        // Held by an entry while it takes a new value and saves it, so a reload on the file
+        // watcher's thread never puts back the file's older value in between.
+        internal object SyncRoot => _ioLock;
+
         public bool SaveOnConfigSet { get; set; } = true;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
@@ -238,8 +242,25 @@ namespace BepInEx.Configuration
             }
         }
 
-        // Returns null when the file does not exist. Retries while another writer holds the file.
+        // Returns null when the file does not exist. An editor that truncates the file and then
+        // writes it raises its first change event before the text is all there, and on Linux it
+        // holds no lock that would fail the read: so read until two reads a moment apart agree.
         private string ReadFileText()
+        {
+            string previous = ReadFileTextOnce();
+            for (int attempt = 1; previous != null && attempt < IoAttempts; attempt++)
+            {
+                Thread.Sleep(IoRetryDelayMs);
+                string text = ReadFileTextOnce();
+                if (text == previous)
+                    break;
+                previous = text;
+            }
+            return previous;
+        }
+
+        // Retries while another writer holds the file.
+        private string ReadFileTextOnce()
         {
             for (int attempt = 1; ; attempt++)
             {
