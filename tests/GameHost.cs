@@ -52,15 +52,40 @@ public sealed class GameHost
             kv.Value.BoxedValue = kv.Value.DefaultValue;
     }
 
-    /// <summary>A fresh world, hosted by this process, with default settings.</summary>
-    public void World()
+    /// <summary>A fresh world, hosted by this process (on the port, 0 for any), with default settings.</summary>
+    public void World(int port = 0)
     {
         SceneManager.LoadScene("start");
         Defaults();
-        ZNet.ListenPort = 0;
+        ZNet.ListenPort = port;
         ZNet.SetServer(true, true, false, "test", "", null);
         SceneManager.LoadScene("main");
         Frames(2);
+    }
+
+    /// <summary>Joins the world at 127.0.0.1:port as a client named name; port 0: a client with no server.</summary>
+    public void Join(int port, string name)
+    {
+        SceneManager.LoadScene("start");
+        Defaults();
+        Game.PlayerName = name;
+        ZNet.SetServer(false, false, false, "", "", null);
+        if (port == 0) ZNet.ResetServerHost();
+        else ZNet.SetServerHost("127.0.0.1", port, OnlineBackendType.CustomSocket);
+        SceneManager.LoadScene("main");
+        Frames(2);
+    }
+
+    /// <summary>Runs frames at real pace until the condition holds; fails after the timeout.</summary>
+    public void Until(Func<bool> done, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
+            Frames(1);
+            Thread.Sleep(10);
+        }
     }
 
     public void Frames(int count, float dt = 0.05f)
