@@ -61,11 +61,20 @@ public class SyncTests
         Thread.Sleep(1100); // past the debounce of the host's own saves
 
         var edited = File.ReadAllLines(m_game.ConfigPath).Select(l => l.StartsWith("HealthMultiplier =") ? "HealthMultiplier = 2.4" : l).ToArray();
-        string log = GameHost.Capture(() =>
+        GameHost.WatchConfigFile(true);
+        string log;
+        try
         {
-            File.WriteAllLines(m_game.ConfigPath, edited);
-            m_game.Until(() => client.All.Count(l => l.Contains("Synced 34")) > 2, 3);
-        });
+            log = GameHost.Capture(() =>
+            {
+                File.WriteAllLines(m_game.ConfigPath, edited);
+                m_game.Until(() => client.All.Count(l => l.Contains("Synced 34")) > 2, 3);
+            });
+        }
+        finally
+        {
+            GameHost.WatchConfigFile(false);
+        }
         Assert.Contains("Text config file modified on disk. Reloading settings...", log);
         Assert.Equal(2.4f, P.HealthMultiplier.Value);
         Assert.Equal(2400f, Health("DvergerAshlands"));
