@@ -332,7 +332,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutinesOf(this);
     }
 
     /// <summary>

@@ -43,9 +43,7 @@ namespace UnityEngine
         private float m_time;
         private float m_particles;
 
-        public bool isPlaying => m_playing;
         public float time => m_time;
-        public int particleCount => (int)m_particles;
 
         public MainModule main => new MainModule(this);
         public ShapeModule shape => new ShapeModule(this);

@@ -157,7 +157,6 @@ public class Humanoid : Character
     }
 
     public GameObject[] m_defaultItems = new GameObject[0];
-    public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
 
@@ -281,13 +280,6 @@ public class BaseAI : MonoBehaviour
             m_aggravated = m_nview.GetZDO().GetBool(ZDOVars.s_aggravated, m_aggravated);
         }
         return m_aggravated;
-    }
-
-    public void SetAggravated(bool aggravated)
-    {
-        m_aggravated = aggravated;
-        m_lastAggravatedCheck = Time.time;
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_aggravated, aggravated);
     }
 }
 

@@ -130,7 +130,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
         public bool m_equipped;
         public float m_lastAttackTime;
         public SharedData m_shared = new SharedData();

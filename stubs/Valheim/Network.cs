@@ -71,7 +71,6 @@ public class ZPackage
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
 }
 
 public interface ISocket

@@ -96,7 +96,6 @@ public class ZDO
     public void SetOwnerInternal(long uid) => m_owner = uid;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public int GetPrefab() => m_prefab;
 
@@ -118,7 +117,6 @@ public class ZDO
     public void Set(int hash, float value) => SetValue(hash, value);
     public void Set(string name, int value) => SetValue(name.GetStableHashCode(), value);
     public void Set(int hash, int value) => SetValue(hash, value);
-    public void Set(string name, string value) => SetValue(name.GetStableHashCode(), value);
 
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
@@ -126,7 +124,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
 }
 
 public class ZDOMan
