@@ -44,8 +44,17 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
+        internal readonly Color[] m_pixels;
+
+        internal Texture(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            m_pixels = new Color[width * height];
+        }
+
+        public int width { get; }
+        public int height { get; }
     }
 
     public class Material : Object
@@ -236,28 +245,14 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        internal readonly Color[] m_pixels;
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            this.width = width;
-            this.height = height;
-            m_pixels = new Color[width * height];
-        }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : base(width, height) { }
 
         public static RenderTexture active { get; set; }
     }
 
     public class Texture2D : Texture
     {
-        internal readonly Color[] m_pixels;
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            m_pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height) { }
 
         /// <summary>Copies a block of pixels from the active render texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY)
