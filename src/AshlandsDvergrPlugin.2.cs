@@ -261,6 +261,8 @@ namespace AshlandsDvergrMod
                 else
                 {
                     // Client: apply locally (suppressing the savePath write) and send to host.
+                    bool oldSave = Instance.Config.SaveOnConfigSet;
+                    Instance.Config.SaveOnConfigSet = false;
                     _isApplyingRemoteSync = true;
                     try
                     {
@@ -269,6 +271,7 @@ namespace AshlandsDvergrMod
                     finally
                     {
                         _isApplyingRemoteSync = false;
+                        Instance.Config.SaveOnConfigSet = oldSave;
                     }
                     // The value is serialized after clamping and assignment, so the host receives
                     // what the client now shows. If no routed RPC instance exists, the value stays

@@ -171,6 +171,9 @@ public class SyncTests
         m_game.Join(port, "boss");
         m_game.Until(() => SyncedCount == 34);
         Assert.Contains("[Admin]", m_game.Console("dvergrstats"));
+        m_game.Console("dvergrconfig AuraLightIntensity 1.5"); // applied here and sent, not saved into this client's own file
+        m_game.Until(() => host.All.Any(l => l.Contains("updated 'AuraLightIntensity' = '1.5'.")));
+        Assert.Contains("AuraLightIntensity = 0.6", File.ReadAllLines(m_game.ConfigPath));
         P.HealthMultiplier.Value = 1.7f; // kept here and forwarded as a set request
         m_game.Until(() => host.All.Any(l => l.Contains("updated 'HealthMultiplier' = '1.7'.")));
         Assert.Contains("HealthMultiplier = 1.7", Cfg(a));
