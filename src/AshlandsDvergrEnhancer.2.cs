@@ -946,7 +946,7 @@ namespace AshlandsDvergrMod
                         }
                         else
                         {
-                            m.SetColor("_EmissionColor", new Color(0f, 0f, 0f, 0f));
+                            m.SetColor("_EmissionColor", coolEnabled ? new Color(0f, 0f, 0f, 0f) : originalEmission);
                         }
                     }
 

@@ -1509,7 +1509,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
 
                     // Only body materials with an emission texture get the star glow, and level 1
                     // keeps the original emission. Other non-weapon materials have their emission
-                    // set to black.
+                    // set to black, or keep the original with cool visuals off.
                     bool isChestAura = isBodyPart && hasEmissionMap;
                     if (isChestAura)
                     {
@@ -1531,7 +1531,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                         m.SetColor("_EmissionColor", origEmissionColor);
                     }
                     else
-                        m.SetColor("_EmissionColor", Color.black);
+                        m.SetColor("_EmissionColor", coolEnabled ? Color.black : origEmissionColor);
                 }
 
                 if (m.HasProperty("_NoiseGlowEnabled"))

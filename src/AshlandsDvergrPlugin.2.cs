@@ -667,13 +667,12 @@ namespace AshlandsDvergrMod
                 return false;
             }
 
-            // Any spawn context flag, a pending variety level, or an open console makes a dwarf
-            // count as Ashlands wherever it is, including ones made through console commands.
+            // Any spawn context flag or a pending variety level makes a dwarf count as Ashlands
+            // wherever it is, including ones made through console commands.
             if (ch.gameObject.name.IndexOf("Ashlands", StringComparison.OrdinalIgnoreCase) >= 0
                 || InsideSpawnerSpawn
                 || InsideConsoleSpawn
-                || PendingVarietySpawnLevel > 0
-                || Console.IsVisible())
+                || PendingVarietySpawnLevel > 0)
             {
                 return true;
             }

@@ -887,8 +887,16 @@ namespace AshlandsDvergrMod
             if (isDverg && IsInAshlands(pos))
             {
                 // The multiplier is floored at 1, so the chance is never lowered, and the result
-                // is capped at 100: 40 × 2 gives 80, while 60 × 2 gives 100 instead of 120.
-                __instance.m_chanceToSpawn = Mathf.Min(100f, __instance.m_chanceToSpawn * Mathf.Max(1f, SpawnRateMultiplier.Value));
+                // is capped at 100: 40 × 2 gives 80, while 60 × 2 gives 100 instead of 120. It
+                // scales the chance first seen on this component, so a shared one rolled again
+                // keeps 80 rather than compounding.
+                int id = __instance.GetInstanceID();
+                if (!OriginalRandomSpawnChances.TryGetValue(id, out float baseChance))
+                {
+                    baseChance = __instance.m_chanceToSpawn;
+                    OriginalRandomSpawnChances[id] = baseChance;
+                }
+                __instance.m_chanceToSpawn = Mathf.Min(100f, baseChance * Mathf.Max(1f, SpawnRateMultiplier.Value));
             }
         }
 

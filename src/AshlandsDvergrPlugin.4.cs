@@ -36,6 +36,7 @@ namespace AshlandsDvergrMod
         private static readonly HashSet<int> PatchedSpawnLists = new HashSet<int>();
         private static readonly HashSet<int> PatchedCreatureSpawners = new HashSet<int>();
         private static readonly HashSet<int> PatchedSpawnAreas = new HashSet<int>();
+        private static readonly Dictionary<int, float> OriginalRandomSpawnChances = new Dictionary<int, float>();
 
         private static readonly Dictionary<int, float> OriginalPrefabHealth = new Dictionary<int, float>();
 

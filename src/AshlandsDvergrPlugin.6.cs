@@ -806,9 +806,9 @@ namespace AshlandsDvergrMod
                         typeof(ZNet).GetField("m_isServer", allFlags)?.SetValue(znet, false);
                         HealthMultiplier.Value = 2f;
                         // Rewinds the package to position 0 so the sync handler reads it from the
-                        // start.
+                        // start, and hands it over as sent by the server.
                         configPackage.SetPos(0);
-                        RPC_AshlandsDvergrSyncConfig(1L, configPackage);
+                        RPC_AshlandsDvergrSyncConfig(znet.GetServerPeerID(), configPackage);
                         bool syncRestored = Mathf.Approximately(HealthMultiplier.Value, prevHealthMultiplier);
                         string statsSummary = FormatWorldStatsSummary();
 

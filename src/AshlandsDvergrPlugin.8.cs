@@ -71,6 +71,7 @@ namespace AshlandsDvergrMod
         internal static bool VarietyReplacedInCurrentSpawn = false;
 
         private static FileSystemWatcher _configFileWatcher;
+        private static FileSystemEventArgs _pendingConfigFileEvent;
         private static DateTime _lastConfigReloadTime = DateTime.MinValue;
 
         private void Awake()
@@ -233,9 +234,10 @@ namespace AshlandsDvergrMod
                 _configFileWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size;
                 _configFileWatcher.IncludeSubdirectories = false;
                 _configFileWatcher.EnableRaisingEvents = true;
-                _configFileWatcher.Changed += OnConfigFileDiskChanged;
-                _configFileWatcher.Created += OnConfigFileDiskChanged;
-                _configFileWatcher.Renamed += OnConfigFileDiskChanged;
+                // Queued from the watcher's thread-pool thread, handled on the main thread in Update
+                _configFileWatcher.Changed += QueueConfigFileDiskChange;
+                _configFileWatcher.Created += QueueConfigFileDiskChange;
+                _configFileWatcher.Renamed += QueueConfigFileDiskChange;
 
                 Log.LogInfo($"Watching text config file for edits: {configPath}");
             }
@@ -243,6 +245,14 @@ namespace AshlandsDvergrMod
             {
                 Log.LogWarning($"Could not set up text config file watcher: {ex.Message}");
             }
+        }
+
+        private static void QueueConfigFileDiskChange(object sender, FileSystemEventArgs e) => _pendingConfigFileEvent = e;
+
+        private void Update()
+        {
+            FileSystemEventArgs e = System.Threading.Interlocked.Exchange(ref _pendingConfigFileEvent, null);
+            if (e != null) OnConfigFileDiskChanged(_configFileWatcher, e);
         }
 
         private static void OnConfigFileDiskChanged(object sender, FileSystemEventArgs e)
@@ -340,7 +350,6 @@ namespace AshlandsDvergrMod
 
             if (ch.gameObject.name.IndexOf("Ashlands", StringComparison.OrdinalIgnoreCase) >= 0) return true;
             if (InsideSpawnerSpawn || InsideConsoleSpawn || PendingVarietySpawnLevel > 0) return true;
-            if (Console.IsVisible()) return true;
 
             ZNetView nview = ch.GetComponent<ZNetView>();
             if (nview != null && nview.IsValid())

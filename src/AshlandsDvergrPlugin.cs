@@ -10,6 +10,7 @@
  */
 using System;
 using System.IO;
+using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Bootstrap;
@@ -107,6 +108,7 @@ namespace AshlandsDvergrMod
         /// the life of the process.
         /// </summary>
         private static FileSystemWatcher? _configFileWatcher;
+        private static FileSystemEventArgs? _pendingConfigFileEvent;
         /// <summary>
         /// True while values from the server are being applied, or while a local edit is being put
         /// back to its synced value. The change handlers then only refresh and never broadcast or
@@ -259,9 +261,11 @@ namespace AshlandsDvergrMod
                     EnableRaisingEvents = true
                 };
 
-                _configFileWatcher.Changed += OnConfigFileDiskChanged;
-                _configFileWatcher.Created += OnConfigFileDiskChanged;
-                _configFileWatcher.Renamed += OnConfigFileDiskChanged;
+                // Events arrive on a thread-pool thread, so they are only queued here and Update
+                // handles them on the main thread, where game objects and the network may be used.
+                _configFileWatcher.Changed += QueueConfigFileDiskChange;
+                _configFileWatcher.Created += QueueConfigFileDiskChange;
+                _configFileWatcher.Renamed += QueueConfigFileDiskChange;
 
                 Log.LogInfo("Watching text config file for edits: " + configFilePath);
             }
@@ -269,6 +273,14 @@ namespace AshlandsDvergrMod
             {
                 Log.LogWarning("Could not set up text config file watcher: " + ex.Message);
             }
+        }
+
+        private static void QueueConfigFileDiskChange(object? sender, FileSystemEventArgs e) => _pendingConfigFileEvent = e;
+
+        private void Update()
+        {
+            FileSystemEventArgs? e = Interlocked.Exchange(ref _pendingConfigFileEvent, null);
+            if (e != null) OnConfigFileDiskChanged(_configFileWatcher, e);
         }
 
         /// <summary>
@@ -463,11 +475,12 @@ namespace AshlandsDvergrMod
 
         /// <summary>
         /// The server ignores this, because its own values are authoritative; only clients apply
-        /// the package.
+        /// the package, and only when the server sent it, since any peer can route it to all.
         /// </summary>
         private static void RPC_AshlandsDvergrSyncConfig(long sender, ZPackage pkg)
         {
             if (Instance == null || pkg == null || (ZNet.instance != null && ZNet.instance.IsServer())) return;
+            if (ZNet.instance != null && sender != ZNet.instance.GetServerPeerID()) return;
 
             int count = pkg.ReadInt();
             // Saving on each set is turned off during the apply, so the server's values change the

@@ -2,8 +2,8 @@
  * Test helpers. GameHost loads the plugin once per test process through the Chainloader
  * stand-in, in a fresh game folder, and drives the stand-in game's frames; every test class is in
  * the one "Game" collection, so tests run one at a time against the plugin's per-process statics.
- * The plugin's config-file watcher reloads on its own thread, so it is off except in the tests
- * that need it (WatchConfigFile).
+ * The plugin's config-file watcher reloads the file on a later frame after each change, the
+ * plugin's own saves included, so it is off except in the tests that need it (WatchConfigFile).
  * HostProcess starts the built example host as a child process for the multi-process jobs.
  */
 using System;

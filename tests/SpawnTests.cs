@@ -90,8 +90,13 @@ public class SpawnTests
     {
         var random = Single<Location>().GetComponentInChildren<RandomSpawn>(true);
         Assert.Equal(80f, random.m_chanceToSpawn);
-        random.Randomize(random.transform.position);
-        Assert.Equal(100f, random.m_chanceToSpawn);
+        random.Randomize(random.transform.position); // rolled again: scaled once, not compounded
+        Assert.Equal(80f, random.m_chanceToSpawn);
+
+        var ruin = new GameObject("DvergrRuin").AddComponent<RandomSpawn>();
+        ruin.m_chanceToSpawn = 60f;
+        ruin.Randomize(GameHost.Ashlands);
+        Assert.Equal(100f, ruin.m_chanceToSpawn);
     }
 
     [Fact]

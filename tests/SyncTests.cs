@@ -47,8 +47,8 @@ public class SyncTests
         var pkg = new ZPackage();
         pkg.Write(pairs.Length / 2);
         foreach (var s in pairs) pkg.Write(s);
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), "AshlandsDvergrMod_SyncConfig", pkg);
-        m_game.Frames(1);
+        pkg.SetPos(0);
+        AccessTools.Method(typeof(P), "RPC_AshlandsDvergrSyncConfig").Invoke(null, new object[] { ZNet.instance.GetServerPeerID(), pkg });
     }
 
     [Fact]
@@ -62,6 +62,9 @@ public class SyncTests
 
         var edited = File.ReadAllLines(m_game.ConfigPath).Select(l => l.StartsWith("HealthMultiplier =") ? "HealthMultiplier = 2.4" : l).ToArray();
         GameHost.WatchConfigFile(true);
+        int reloadThread = 0;
+        EventHandler onReload = (s, e) => reloadThread = Environment.CurrentManagedThreadId;
+        P.Instance.Config.ConfigReloaded += onReload;
         string log;
         try
         {
@@ -74,8 +77,10 @@ public class SyncTests
         finally
         {
             GameHost.WatchConfigFile(false);
+            P.Instance.Config.ConfigReloaded -= onReload;
         }
         Assert.Contains("Text config file modified on disk. Reloading settings...", log);
+        Assert.Equal(Environment.CurrentManagedThreadId, reloadThread); // the game's main thread, not the watcher's
         Assert.Equal(2.4f, P.HealthMultiplier.Value);
         Assert.Equal(2400f, Health("DvergerAshlands"));
         Shows(client, "HealthMultiplier", "2.4");
@@ -120,6 +125,21 @@ public class SyncTests
         host.Send("dvergrconfig HealthMultiplier 2.2");
         Shows(client, "HealthMultiplier", "2.2");
         Assert.Contains("HealthMultiplier = 1", Cfg(b));
+
+        // Another client routes a package of its own to all peers; the host relays it and B ignores it.
+        m_game.Join(port, "intruder");
+        m_game.Until(() => SyncedCount == 34);
+        var forged = new ZPackage();
+        forged.Write(1);
+        forged.Write("HealthMultiplier");
+        forged.Write("0.7");
+        ZRoutedRpc.instance.InvokeRoutedRPC(0L, "AshlandsDvergrMod_SyncConfig", forged);
+        ZRoutedRpc.instance.InvokeRoutedRPC("AshlandsDvergrMod_SetConfig", "HealthMultiplier", "0.7");
+        m_game.Until(() => host.All.Any(l => l.Contains("Rejected AshlandsDvergrMod_SetConfig")));
+        host.Send("dvergrconfig DamageMultiplier 2");
+        Shows(client, "DamageMultiplier", "2");
+        Assert.DoesNotContain(client.All, l => l.Contains("Synced 1 "));
+        Assert.Equal(2.2f, P.HealthMultiplier.Value);
 
         client.Send("logout");
         client.Send("dvergrstats");
