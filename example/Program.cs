@@ -72,14 +72,11 @@ while (true)
     bool quit = false;
     while (!quit && lines.TryTake(out var line))
     {
-        lock (EngineLoop.FrameLock)
-        {
-            if (line.Trim() == "quit") quit = true;
-            else if (line.Trim() == "logout") SceneManager.LoadScene("start");
-            else if (line.EndsWith("\t"))
-                System.Console.Out.WriteLine(string.Join(" ", Console.instance.TabComplete(line.TrimEnd('\t'))));
-            else Console.instance.Submit(line);
-        }
+        if (line.Trim() == "quit") quit = true;
+        else if (line.Trim() == "logout") SceneManager.LoadScene("start");
+        else if (line.EndsWith("\t"))
+            System.Console.Out.WriteLine(string.Join(" ", Console.instance.TabComplete(line.TrimEnd('\t'))));
+        else Console.instance.Submit(line);
     }
     if (quit || (lines.IsCompleted && !selfCheck)) break;
     Thread.Sleep(15);

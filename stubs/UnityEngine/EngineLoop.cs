@@ -43,22 +43,11 @@ namespace UnityEngine
         private static readonly List<Object> s_destroyQueue = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>
-        /// Held for a whole frame. Work that reaches scene objects from another thread (a config
-        /// reload on the file watcher's thread) takes it too, so it runs between frames.
-        /// </summary>
-        public static readonly object FrameLock = new object();
-
         /// <summary>While set, every new GameObject is a prefab asset rather than a scene object.</summary>
         public static bool BuildingAssets { get; set; }
 
         /// <summary>Runs one frame of the given length in seconds.</summary>
         public static void Tick(float deltaTime)
-        {
-            lock (FrameLock) TickLocked(deltaTime);
-        }
-
-        private static void TickLocked(float deltaTime)
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;

@@ -198,8 +198,6 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            // A reload reaches scene objects through its events, so it waits for the frame to end.
-            lock (UnityEngine.EngineLoop.FrameLock)
             lock (_ioLock)
             {
                 string text;
