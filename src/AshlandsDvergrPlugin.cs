@@ -9,6 +9,7 @@
  * being put back to server values, so those changes are not echoed back out.
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using BepInEx;
