@@ -110,8 +110,8 @@ namespace AshlandsDvergrMod
                 {
                     // Radii are forced to at least 10 m and a 5 m wide ring; configured 5 and 8
                     // become 10 and 15.
-                    float rmin = Mathf.Max(10f, AmbientSpawnRadiusMin.Value);
-                    float rmax = Mathf.Max(rmin + 5f, AmbientSpawnRadiusMax.Value);
+                    float radiusMin = Mathf.Max(10f, AmbientSpawnRadiusMin.Value);
+                    float radiusMax = Mathf.Max(radiusMin + 5f, AmbientSpawnRadiusMax.Value);
 
                     // Unlike the scaled entries above, only the interval follows the multiplier
                     // here; count, chance and group size come straight from the ambient settings.
@@ -126,8 +126,8 @@ namespace AshlandsDvergrMod
                         m_spawnInterval = Mathf.Max(5f, AmbientSpawnInterval.Value / mult),
                         m_spawnChance = Mathf.Clamp(AmbientSpawnChance.Value, 0f, 100f),
                         m_spawnDistance = 15f,
-                        m_spawnRadiusMin = rmin,
-                        m_spawnRadiusMax = rmax,
+                        m_spawnRadiusMin = radiusMin,
+                        m_spawnRadiusMax = radiusMax,
                         m_groupSizeMin = Mathf.Max(1, AmbientGroupMin.Value),
                         m_groupSizeMax = Mathf.Max(AmbientGroupMin.Value, AmbientGroupMax.Value),
                         m_groupRadius = 6f,
@@ -188,8 +188,8 @@ namespace AshlandsDvergrMod
                                 m_spawnInterval = Mathf.Max(10f, AmbientSpawnInterval.Value * 1.5f / mult),
                                 m_spawnChance = varietyRate,
                                 m_spawnDistance = 18f,
-                                m_spawnRadiusMin = rmin,
-                                m_spawnRadiusMax = rmax,
+                                m_spawnRadiusMin = radiusMin,
+                                m_spawnRadiusMax = radiusMax,
                                 m_groupSizeMin = 1,
                                 m_groupSizeMax = Mathf.Max(1, AmbientGroupMax.Value / 2),
                                 m_groupRadius = 6f,
@@ -393,9 +393,9 @@ namespace AshlandsDvergrMod
 
             // The staff in use is identified by the name of its attack projectile; any other
             // weapon leaves the inventory untouched.
-            string weaponAtk = __instance.GetCurrentWeapon()?.m_shared?.m_attack?.m_attackProjectile?.name;
-            bool isShield = string.Equals(weaponAtk, "staff_shield_aoe", StringComparison.OrdinalIgnoreCase);
-            bool isFrost = string.Equals(weaponAtk, "staff_FrostOrbs_aoe", StringComparison.OrdinalIgnoreCase);
+            string weaponProjectile = __instance.GetCurrentWeapon()?.m_shared?.m_attack?.m_attackProjectile?.name;
+            bool isShield = string.Equals(weaponProjectile, "staff_shield_aoe", StringComparison.OrdinalIgnoreCase);
+            bool isFrost = string.Equals(weaponProjectile, "staff_FrostOrbs_aoe", StringComparison.OrdinalIgnoreCase);
             if (!isShield && !isFrost) return;
 
             Inventory inv = __instance.GetInventory();
@@ -405,9 +405,9 @@ namespace AshlandsDvergrMod
             {
                 if (item?.m_shared?.m_attack != null)
                 {
-                    string itemAtk = item.m_shared.m_attack.m_attackProjectile?.name;
-                    bool itemShield = string.Equals(itemAtk, "staff_shield_aoe", StringComparison.OrdinalIgnoreCase);
-                    bool itemFrost = string.Equals(itemAtk, "staff_FrostOrbs_aoe", StringComparison.OrdinalIgnoreCase);
+                    string itemProjectile = item.m_shared.m_attack.m_attackProjectile?.name;
+                    bool itemShield = string.Equals(itemProjectile, "staff_shield_aoe", StringComparison.OrdinalIgnoreCase);
+                    bool itemFrost = string.Equals(itemProjectile, "staff_FrostOrbs_aoe", StringComparison.OrdinalIgnoreCase);
 
                     if (itemShield || itemFrost)
                     {

@@ -208,9 +208,9 @@ namespace AshlandsDvergrMod
             try
             {
                 object newValue;
-                var t = entry.SettingType;
+                var settingType = entry.SettingType;
 
-                if (t == typeof(bool))
+                if (settingType == typeof(bool))
                 {
                     // "1", "on", "0" and "off" are accepted beyond what bool.Parse takes.
                     // bool.Parse accepts "true"/"false" in any case and throws on anything else,
@@ -222,23 +222,23 @@ namespace AshlandsDvergrMod
                     else
                         newValue = bool.Parse(rawValue);
                 }
-                else if (t == typeof(int))
+                else if (settingType == typeof(int))
                 {
                     // The invariant culture keeps the meaning of input the same on every machine.
                     // "1.5" throws for an int entry.
-                    newValue = int.Parse(rawValue, System.Globalization.CultureInfo.InvariantCulture);
+                    newValue = int.Parse(rawValue, CultureInfo.InvariantCulture);
                 }
-                else if (t == typeof(float))
+                else if (settingType == typeof(float))
                 {
                     // Invariant culture means '.' is always the decimal point, so "1.5" parses as
                     // 1.5 even on machines whose locale uses a comma.
-                    newValue = float.Parse(rawValue, System.Globalization.CultureInfo.InvariantCulture);
+                    newValue = float.Parse(rawValue, CultureInfo.InvariantCulture);
                 }
                 else
                 {
                     // Other setting types go through the same converter the config file uses, so
                     // console input follows the file's syntax.
-                    newValue = TomlTypeConverter.ConvertToValue(rawValue, t);
+                    newValue = TomlTypeConverter.ConvertToValue(rawValue, settingType);
                 }
 
                 // Respect acceptable values (ranges) where declared.
@@ -312,7 +312,7 @@ namespace AshlandsDvergrMod
             // An empty list prints "None", so the line reads clearly when every mage type is off.
             List<string> enabledMages = GetEnabledVarietyMagePrefabNames();
             string enabledMagesLine = enabledMages.Count == 0 ? "None" : string.Join(", ", enabledMages);
-            return $"=== Ashlands Dvergr Boost (2.0.6) [{context}] ===\n" +
+            return $"=== {PluginName} ({PluginVersion}) [{context}] ===\n" +
                    $"Ranger (DvergerAshlands): HP={rangerBase:F0} / {rangerBase * 1.25f:F0} / {rangerBase * 1.5f:F0} (0/1/2★), Dmg={DamageMultiplier.Value:F2}x / {DamageMultiplier.Value * 1.25f:F2}x / Q2-Base (0/1/2★), BloodWeapons={UseAshlandsBloodWeapons.Value}\n" +
                    $"Mage (650 base): HP={mageBase:F0} / {mageBase * 1.25f:F0} / {mageBase * 1.5f:F0} (0/1/2★), Dmg={MageDamageMultiplier.Value:F2}x / {MageDamageMultiplier.Value * 1.25f:F2}x / Q2-Base (0/1/2★), Enabled=[{enabledMagesLine}]\n" +
                    $"Deep North Ranger (Enabled={EnableDeepNorthBuff.Value}): HP={deepBase:F0} / {deepBase * 1.25f:F0} / {deepBase * 1.5f:F0} (0/1/2★), Dmg={deepDamageBase:F2}x / {deepDamageMultLvl2:F2}x / Q2-Base{bloodLine}\n" +
@@ -559,9 +559,8 @@ namespace AshlandsDvergrMod
             {
                 return true;
             }
-            string n = go.name;
-            return n.IndexOf("Dverger", StringComparison.OrdinalIgnoreCase) >= 0
-                || n.IndexOf("Dvergr", StringComparison.OrdinalIgnoreCase) >= 0;
+            return go.name.IndexOf("Dverger", StringComparison.OrdinalIgnoreCase) >= 0
+                || go.name.IndexOf("Dvergr", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>
@@ -1000,8 +999,8 @@ namespace AshlandsDvergrMod
         /// </summary>
         internal static void EnsureVisualStarSetups(Character ch)
         {
-            var le = ch.GetComponentInChildren<LevelEffects>();
-            if (le == null || le.m_levelSetups == null)
+            var levelEffects = ch.GetComponentInChildren<LevelEffects>();
+            if (levelEffects == null || levelEffects.m_levelSetups == null)
             {
                 return;
             }
@@ -1010,11 +1009,11 @@ namespace AshlandsDvergrMod
             // renderer is restored from the first skinned mesh found in the children.
             if (EnableCoolVisuals.Value)
             {
-                le.m_mainRender = null;
+                levelEffects.m_mainRender = null;
             }
-            else if (le.m_mainRender == null)
+            else if (levelEffects.m_mainRender == null)
             {
-                le.m_mainRender = ch.GetComponentInChildren<SkinnedMeshRenderer>();
+                levelEffects.m_mainRender = ch.GetComponentInChildren<SkinnedMeshRenderer>();
             }
 
             // 1★ and 2★ scale only — hue/saturation/value zeroed.
@@ -1024,9 +1023,9 @@ namespace AshlandsDvergrMod
             float scale2 = Mathf.Max(scale1, VisualScale2Star.Value);
 
             // Entry 0 holds the 1★ setup.
-            if (le.m_levelSetups.Count == 0)
+            if (levelEffects.m_levelSetups.Count == 0)
             {
-                le.m_levelSetups.Add(new LevelEffects.LevelSetup
+                levelEffects.m_levelSetups.Add(new LevelEffects.LevelSetup
                 {
                     m_scale = scale1,
                     m_hue   = 0f,
@@ -1037,17 +1036,17 @@ namespace AshlandsDvergrMod
             }
             else
             {
-                le.m_levelSetups[0].m_scale = scale1;
-                le.m_levelSetups[0].m_hue = 0f;
-                le.m_levelSetups[0].m_saturation = 0f;
-                le.m_levelSetups[0].m_value = 0f;
-                le.m_levelSetups[0].m_setEmissiveColor = false;
+                levelEffects.m_levelSetups[0].m_scale = scale1;
+                levelEffects.m_levelSetups[0].m_hue = 0f;
+                levelEffects.m_levelSetups[0].m_saturation = 0f;
+                levelEffects.m_levelSetups[0].m_value = 0f;
+                levelEffects.m_levelSetups[0].m_setEmissiveColor = false;
             }
 
             // Entry 1 holds the 2★ setup; any entries past it are left as they are.
-            if (le.m_levelSetups.Count == 1)
+            if (levelEffects.m_levelSetups.Count == 1)
             {
-                le.m_levelSetups.Add(new LevelEffects.LevelSetup
+                levelEffects.m_levelSetups.Add(new LevelEffects.LevelSetup
                 {
                     m_scale = scale2,
                     m_hue   = 0f,
@@ -1056,13 +1055,13 @@ namespace AshlandsDvergrMod
                     m_setEmissiveColor = false
                 });
             }
-            else if (le.m_levelSetups.Count >= 2)
+            else if (levelEffects.m_levelSetups.Count >= 2)
             {
-                le.m_levelSetups[1].m_scale = scale2;
-                le.m_levelSetups[1].m_hue = 0f;
-                le.m_levelSetups[1].m_saturation = 0f;
-                le.m_levelSetups[1].m_value = 0f;
-                le.m_levelSetups[1].m_setEmissiveColor = false;
+                levelEffects.m_levelSetups[1].m_scale = scale2;
+                levelEffects.m_levelSetups[1].m_hue = 0f;
+                levelEffects.m_levelSetups[1].m_saturation = 0f;
+                levelEffects.m_levelSetups[1].m_value = 0f;
+                levelEffects.m_levelSetups[1].m_setEmissiveColor = false;
             }
         }
 

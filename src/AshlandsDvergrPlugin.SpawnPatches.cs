@@ -973,18 +973,18 @@ namespace AshlandsDvergrMod
                     // of 2, a 30% chance and three varieties give 2 × 0.3 / 3 = 0.2 each.
                     float perPrefabWeight = Mathf.Max(0.05f, maxAshlandsWeight * (totalVarietyChance / 100f) / enabledVarieties.Count);
                     
-                    foreach (var pName in enabledVarieties)
+                    foreach (var varietyName in enabledVarieties)
                     {
                         // Variety names that ZNetScene cannot resolve are skipped without adding
                         // an entry.
-                        var pPrefab = ZNetScene.instance.GetPrefab(pName);
-                        if (pPrefab != null)
+                        var varietyPrefab = ZNetScene.instance.GetPrefab(varietyName);
+                        if (varietyPrefab != null)
                         {
                             // New entries get a minimum level of at least 1 and a maximum level
                             // that is never below the configured minimum.
                             __instance.m_prefabs.Add(new SpawnArea.SpawnData()
                             {
-                                m_prefab = pPrefab,
+                                m_prefab = varietyPrefab,
                                 m_weight = perPrefabWeight,
                                 m_minLevel = Mathf.Max(1, MinLevel.Value),
                                 m_maxLevel = Mathf.Max(MinLevel.Value, MaxLevel.Value)

@@ -21,13 +21,12 @@ using UnityEngine;
 
 namespace AshlandsDvergrMod
 {
-    [BepInPlugin("com.valheim.ashlandsdvergrmod", "Ashlands Dvergr Boost", "2.0.6")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public partial class AshlandsDvergrPlugin : BaseUnityPlugin
     {
         /// <summary>
         /// The GUID is also the Harmony instance id and the key used to find this plugin in
-        /// Chainloader.PluginInfos, so it must stay equal to the value in the BepInPlugin
-        /// attribute.
+        /// Chainloader.PluginInfos.
         /// </summary>
         public const string PluginGuid = "com.valheim.ashlandsdvergrmod";
         public const string PluginName = "Ashlands Dvergr Boost";
@@ -303,8 +302,7 @@ namespace AshlandsDvergrMod
                 Log.LogInfo("Text config file modified on disk. Reloading settings...");
                 // The plugin is found through Chainloader by its GUID. If it is not registered,
                 // the lookup throws, and the catch below only logs the error.
-                var plugin = (AshlandsDvergrPlugin)Chainloader.PluginInfos[PluginGuid].Instance;
-                plugin.Config.Reload();
+                Chainloader.PluginInfos[PluginGuid].Instance.Config.Reload();
             }
             catch (Exception ex)
             {
