@@ -46,9 +46,9 @@ namespace AshlandsDvergrMod {
             try {
                 // The profile is saved before Game.SetProfile is handed the same name, so that
                 // name already refers to a written profile.
-                var prof = new PlayerProfile("__DNLiveChar", FileHelpers.FileSource.Local);
-                prof.SetName("DNLiveTest");
-                prof.Save();
+                var profile = new PlayerProfile("__DNLiveChar", FileHelpers.FileSource.Local);
+                profile.SetName("DNLiveTest");
+                profile.Save();
                 Game.SetProfile("__DNLiveChar", FileHelpers.FileSource.Local);
                 var world = World.GetCreateWorld("__DNLiveWorld", FileHelpers.FileSource.Local);
                 // Switching to no online backend and then hosting with an empty password starts a
@@ -73,7 +73,7 @@ namespace AshlandsDvergrMod {
             }
 
             // ── Force-drop the player in the world + wait for the scene to fully load ──
-            for (float wasReady = 0f; wasReady < 60f && (Player.m_localPlayer == null || ZNetScene.instance == null || ZoneSystem.instance == null || Console.instance == null); wasReady += 0.5f) {
+            for (float waitedForWorld = 0f; waitedForWorld < 60f && (Player.m_localPlayer == null || ZNetScene.instance == null || ZoneSystem.instance == null || Console.instance == null); waitedForWorld += 0.5f) {
                 if (Valkyrie.m_instance != null) { AccessTools.Method(typeof(Valkyrie), "DropPlayer")?.Invoke(Valkyrie.m_instance, new object[] { true }); }
                 yield return new UnityEngine.WaitForSeconds(0.5f);
             }
@@ -83,22 +83,22 @@ namespace AshlandsDvergrMod {
             if (Valkyrie.m_instance != null) { AccessTools.Method(typeof(Valkyrie), "DropPlayer")?.Invoke(Valkyrie.m_instance, new object[] { true }); }
             yield return new UnityEngine.WaitForSeconds(2f);
 
-            var lp = Player.m_localPlayer;
+            var localPlayer = Player.m_localPlayer;
             // God and ghost mode are both enabled before any unit is spawned.
-            lp.SetGodMode(true);
-            lp.SetGhostMode(true);
-            Log.LogInfo($"[LiveWorldTest] In world at pos={lp.transform.position}, biome={WorldGenerator.instance?.GetBiome(lp.transform.position)}");
+            localPlayer.SetGodMode(true);
+            localPlayer.SetGhostMode(true);
+            Log.LogInfo($"[LiveWorldTest] In world at pos={localPlayer.transform.position}, biome={WorldGenerator.instance?.GetBiome(localPlayer.transform.position)}");
 
             // ── Force-spawn both variety modes ───────────────────
-            Vector3 liveFwd = lp.transform.forward; liveFwd.y = 0f;
+            Vector3 liveFwd = localPlayer.transform.forward; liveFwd.y = 0f;
             // A flattened facing vector shorter than 0.1 has no usable horizontal direction, so
             // world forward is used instead and Normalize gets a nonzero vector.
             if (liveFwd.sqrMagnitude < 0.01f) { liveFwd = Vector3.forward; }
             liveFwd.Normalize();
             // The group centre is 8 m ahead. If the ground sample succeeds it sits 0.5 above the
             // ground, otherwise it keeps the player's height.
-            Vector3 liveCenter = lp.transform.position + liveFwd * 8f;
-            if (ZoneSystem.instance.GetGroundHeight(liveCenter, out float liveGH)) { liveCenter.y = liveGH + 0.5f; }
+            Vector3 liveCenter = localPlayer.transform.position + liveFwd * 8f;
+            if (ZoneSystem.instance.GetGroundHeight(liveCenter, out float liveGroundHeight)) { liveCenter.y = liveGroundHeight + 0.5f; }
 
             int crossbowSpawned = 0;
             int mageSpawned = 0;
@@ -108,19 +108,19 @@ namespace AshlandsDvergrMod {
             string[] species = { "DvergerDeepNorth", "DvergerMageSupport", "DvergerDeepNorth", "DvergerMageSupport" };
             int[] stars = { 1, 1, 3, 3 };
             for (int i = 0; i < species.Length; i++) {
-                string sp = species[i];
-                GameObject? prefab = ZNetScene.instance.GetPrefab(sp);
-                if (prefab == null) { prefab = ResolvePrefabByNameOrAssetId(sp); }
+                string speciesName = species[i];
+                GameObject? prefab = ZNetScene.instance.GetPrefab(speciesName);
+                if (prefab == null) { prefab = ResolvePrefabByNameOrAssetId(speciesName); }
                 if (prefab == null) { continue; }
                 // The offset runs along world X, not the facing direction: i=0 gives (0-1.5)*1.8 =
                 // -2.7, then -0.9, 0.9 and 2.7.
-                Vector3 p = liveCenter + new Vector3(((float)i - 1.5f) * 1.8f, 0f, 0f);
-                if (ZoneSystem.instance.GetGroundHeight(p, out float gh)) { p.y = gh + 0.2f; }
+                Vector3 spawnPos = liveCenter + new Vector3((i - 1.5f) * 1.8f, 0f, 0f);
+                if (ZoneSystem.instance.GetGroundHeight(spawnPos, out float groundHeight)) { spawnPos.y = groundHeight + 0.2f; }
                 // These three static fields are set only around the Instantiate call and reset
                 // right after it, so code that runs during the object's creation sees them for
                 // this single spawn.
                 InsideDeepNorthSpawn = true; VarietyReplacedInCurrentSpawn = true; PendingVarietySpawnLevel = stars[i];
-                GameObject instance = UnityEngine.Object.Instantiate(prefab, p, Quaternion.LookRotation(-liveFwd));
+                GameObject instance = UnityEngine.Object.Instantiate(prefab, spawnPos, Quaternion.LookRotation(-liveFwd));
                 InsideDeepNorthSpawn = false; VarietyReplacedInCurrentSpawn = false; PendingVarietySpawnLevel = 0;
                 var ch = instance.GetComponent<Character>();
                 if (ch != null) {
@@ -138,39 +138,39 @@ namespace AshlandsDvergrMod {
             bool invHealFree = true;
             foreach (var ch in liveDvergrs) {
                 if (ch == null) { continue; }
-                var h = ch as Humanoid;
+                var humanoid = ch as Humanoid;
                 var invItems = new List<string>();
-                if (h?.GetInventory() != null) {
-                    foreach (var item in h.GetInventory().GetAllItems()) {
-                        string dp = item.m_dropPrefab?.name ?? item.m_shared?.m_name ?? "?";
+                if (humanoid?.GetInventory() != null) {
+                    foreach (var item in humanoid.GetInventory().GetAllItems()) {
+                        string dropName = item.m_dropPrefab?.name ?? item.m_shared?.m_name ?? "?";
                         string proj = item.m_shared?.m_attack?.m_attackProjectile?.name ?? "";
-                        invItems.Add(string.IsNullOrEmpty(proj) ? dp : dp + "->" + proj);
+                        invItems.Add(string.IsNullOrEmpty(proj) ? dropName : dropName + "->" + proj);
                         // Any item whose drop-prefab or shared name contains "_heal", in any case,
                         // makes the heal-free check fail.
-                        if (dp.IndexOf("_heal", StringComparison.OrdinalIgnoreCase) >= 0) { invHealFree = false; }
+                        if (dropName.IndexOf("_heal", StringComparison.OrdinalIgnoreCase) >= 0) { invHealFree = false; }
                     }
                 }
                 // The true argument also returns inactive children, but the predicate requires
                 // activeInHierarchy, so a named weapon that exists but is hidden counts as false.
-                bool rW = Array.Exists(ch.GetComponentsInChildren<Transform>(true), t => t.name == "AshlandsDvergr_BloodWeapon" && t.gameObject.activeInHierarchy);
-                bool lW = Array.Exists(ch.GetComponentsInChildren<Transform>(true), t => t.name == "AshlandsDvergr_LeftWeapon" && t.gameObject.activeInHierarchy);
-                Log.LogInfo($"[LiveWorldTest Dvergr] name={ch.name}, isDN={IsDeepNorthDvergr(ch)}, hp={ch.GetHealth():F0}/{ch.GetMaxHealth():F0}, rWep={rW}, lWep={lW}, inv=[{string.Join(", ", invItems)}]");
+                bool hasRightWeapon = Array.Exists(ch.GetComponentsInChildren<Transform>(true), t => t.name == "AshlandsDvergr_BloodWeapon" && t.gameObject.activeInHierarchy);
+                bool hasLeftWeapon = Array.Exists(ch.GetComponentsInChildren<Transform>(true), t => t.name == "AshlandsDvergr_LeftWeapon" && t.gameObject.activeInHierarchy);
+                Log.LogInfo($"[LiveWorldTest Dvergr] name={ch.name}, isDN={IsDeepNorthDvergr(ch)}, hp={ch.GetHealth():F0}/{ch.GetMaxHealth():F0}, rWep={hasRightWeapon}, lWep={hasLeftWeapon}, inv=[{string.Join(", ", invItems)}]");
             }
 
             // ── Spawn staggered 2-star Lox so the mages have an enemy to engage ────
-            GameObject? liveLoxPre = ZNetScene.instance.GetPrefab("Lox") ?? ZNetScene.instance.GetPrefab("Troll") ?? ZNetScene.instance.GetPrefab("Charred_Melee");
+            GameObject? liveLoxPrefab = ZNetScene.instance.GetPrefab("Lox") ?? ZNetScene.instance.GetPrefab("Troll") ?? ZNetScene.instance.GetPrefab("Charred_Melee");
             var liveLoxes = new List<Character>();
-            if (liveLoxPre != null) {
-                for (int load = 0; load < 3; load++) {
+            if (liveLoxPrefab != null) {
+                for (int loxIndex = 0; loxIndex < 3; loxIndex++) {
                     // Opponents stand 5 m beyond the group centre, 13 m from the player, at X
                     // offsets of -2, 0 and +2. If none of the three fallback prefabs exists, no
                     // opponents are spawned.
-                    Vector3 lox = liveCenter + liveFwd * 5f + new Vector3((float)(load - 1) * 2f, 0f, 0f);
-                    if (ZoneSystem.instance.GetGroundHeight(lox, out float loxG)) { lox.y = loxG + 0.2f; }
-                    var lChar = UnityEngine.Object.Instantiate(liveLoxPre, lox, Quaternion.LookRotation(-liveFwd)).GetComponent<Character>();
-                    if (lChar != null) { lChar.SetLevel(3); liveLoxes.Add(lChar); }
+                    Vector3 loxPos = liveCenter + liveFwd * 5f + new Vector3((loxIndex - 1) * 2f, 0f, 0f);
+                    if (ZoneSystem.instance.GetGroundHeight(loxPos, out float loxGroundHeight)) { loxPos.y = loxGroundHeight + 0.2f; }
+                    var loxCharacter = UnityEngine.Object.Instantiate(liveLoxPrefab, loxPos, Quaternion.LookRotation(-liveFwd)).GetComponent<Character>();
+                    if (loxCharacter != null) { loxCharacter.SetLevel(3); liveLoxes.Add(loxCharacter); }
                 }
-                Log.LogInfo($"[LiveWorldTest] Spawned {liveLoxes.Count}x 2-star {liveLoxPre.name} for extended live combat observation.");
+                Log.LogInfo($"[LiveWorldTest] Spawned {liveLoxes.Count}x 2-star {liveLoxPrefab.name} for extended live combat observation.");
             }
 
             // ── Observe: poll once per second for 34s ──
@@ -186,7 +186,7 @@ namespace AshlandsDvergrMod {
                 while (liveConsumedAoes < _liveAoeEvents.Count) { var e = _liveAoeEvents[liveConsumedAoes++]; liveCastLog.Add($"t={Time.time - liveStart:F1}s:{e}"); Log.LogInfo($"[LiveWorldCast] t={Time.time - liveStart:F1}s | {e}"); }
 
                 // Gather per-Dvergr buff state
-                var liveSum = new List<string>();
+                var liveSummary = new List<string>();
                 foreach (var ch in liveDvergrs) {
                     if (ch == null) { continue; }
                     var names = new List<string>();
@@ -197,7 +197,7 @@ namespace AshlandsDvergrMod {
                         if (se.name.IndexOf("Staff_shield", StringComparison.OrdinalIgnoreCase) >= 0) { liveShieldYes = true; }
                         if (se.name.IndexOf("Staff_FrostOrbs", StringComparison.OrdinalIgnoreCase) >= 0) { liveFrostBuffYes = true; }
                     }
-                    liveSum.Add($"{ch.name.Replace("(Clone)", "")}[L{ch.GetLevel()}](hp={ch.GetHealth():F0}/{ch.GetMaxHealth():F0},se=[{string.Join(",", names)}])");
+                    liveSummary.Add($"{ch.name.Replace("(Clone)", "")}[L{ch.GetLevel()}](hp={ch.GetHealth():F0}/{ch.GetMaxHealth():F0},se=[{string.Join(",", names)}])");
                 }
                 // The whole event list is rescanned every tick; this is harmless because the flags
                 // only ever turn on.
@@ -206,10 +206,10 @@ namespace AshlandsDvergrMod {
                     if (ev.IndexOf("staff_FrostOrbs_aoe", StringComparison.OrdinalIgnoreCase) >= 0) { liveFrostOrbAoeYes = true; }
                     if (ev.IndexOf("DvergerStaffHeal_aoe", StringComparison.OrdinalIgnoreCase) >= 0) { liveHealAoeYes = true; }
                 }
-                foreach (var pr in _liveProjEvents) { if (pr.IndexOf("FrostOrbs", StringComparison.OrdinalIgnoreCase) >= 0) { liveFrostOrbProjYes = true; } }
+                foreach (var projectileEvent in _liveProjEvents) { if (projectileEvent.IndexOf("FrostOrbs", StringComparison.OrdinalIgnoreCase) >= 0) { liveFrostOrbProjYes = true; } }
                 // A summary is logged at seconds 1, 2 and 3, then every fourth second: 4, 8 and so
                 // on up to 32.
-                if (t % 4 == 0 || t <= 3) { Log.LogInfo($"[LiveWorldTest t={t}s] {string.Join(" | ", liveSum)} | aoes={_liveAoeEvents.Count}, projs={_liveProjEvents.Count}"); }
+                if (t % 4 == 0 || t <= 3) { Log.LogInfo($"[LiveWorldTest t={t}s] {string.Join(" | ", liveSummary)} | aoes={_liveAoeEvents.Count}, projs={_liveProjEvents.Count}"); }
 
                 // Only one screenshot is taken, at second 10 or as soon as both buffs have been
                 // seen, whichever comes first.
@@ -236,7 +236,7 @@ namespace AshlandsDvergrMod {
                             System.IO.File.WriteAllBytes("/tmp/dvergr_deepnorth_live.png", tex.EncodeToPNG());
                             Log.LogInfo("[LiveWorldTest] Captured live combat screenshot to /tmp/dvergr_deepnorth_live.png");
                         }
-                    } catch (Exception scE) { Log.LogWarning($"[LiveWorldTest] Screenshot failed: {scE.Message}"); }
+                    } catch (Exception screenshotError) { Log.LogWarning($"[LiveWorldTest] Screenshot failed: {screenshotError.Message}"); }
                 }
             }
 
