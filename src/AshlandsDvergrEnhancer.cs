@@ -280,10 +280,10 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
 
         // Intervals under one second are raised to one, so a setting of zero cannot heal every
         // frame.
-        var interval2 = Mathf.Max(1f, AshlandsDvergrPlugin.PassiveHealIntervalSeconds.Value);
+        var healInterval = Mathf.Max(1f, AshlandsDvergrPlugin.PassiveHealIntervalSeconds.Value);
 
         _healTimer += Time.deltaTime;
-        if (_healTimer < interval2) return;
+        if (_healTimer < healInterval) return;
         // Set back to zero instead of reduced, so a long frame never produces a catch-up heal.
         _healTimer = 0f;
 
@@ -367,7 +367,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                         {
                             // Each rewrite clones the item's shared data and its attack, then
                             // edits only the copies.
-                            var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemDataMage.m_shared);
+                            var clone = ShallowCloneSharedData(itemDataMage.m_shared);
                             var attack = clone.m_attack.Clone();
                             if (shieldShared.m_attack.m_attackProjectile != null)
                                 attack.m_attackProjectile = shieldShared.m_attack.m_attackProjectile;
@@ -399,7 +399,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                     // projectile. Damage is the frost staff's base damage with no quality step.
                     if (deepLevel == 2 && frostOrbsShared?.m_attack != null && itemName.IndexOf("Mistile", System.StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemDataMage.m_shared);
+                        var clone = ShallowCloneSharedData(itemDataMage.m_shared);
                         var attack = clone.m_attack.Clone();
                         if (frostOrbsShared.m_attack.m_attackProjectile != null)
                             attack.m_attackProjectile = frostOrbsShared.m_attack.m_attackProjectile;
@@ -434,7 +434,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                     // with its quality-2 damage. The item's own status effect is kept.
                     if (thunderOrbShared?.m_attack != null && itemName.IndexOf("Mistile", System.StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemDataMage.m_shared);
+                        var clone = ShallowCloneSharedData(itemDataMage.m_shared);
                         var attack = clone.m_attack.Clone();
                         if (thunderOrbShared.m_attack.m_attackProjectile != null)
                             attack.m_attackProjectile = thunderOrbShared.m_attack.m_attackProjectile;
@@ -488,7 +488,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                     if (itemName.IndexOf("Arbalest_shoot", System.StringComparison.OrdinalIgnoreCase) < 0)
                         continue;
 
-                    var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemDataDeep.m_shared);
+                    var clone = ShallowCloneSharedData(itemDataDeep.m_shared);
                     var attack = clone.m_attack.Clone();
                     // Eitr and health costs are zeroed; the item's stamina cost is left as it was.
                     attack.m_attackEitr = 0f;
@@ -500,10 +500,10 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                     // the crossbow's value but never lowered, and lightning is touched only when
                     // the crossbow deals any.
                     int deepQuality = deepLevel >= 3 ? 2 : 1;
-                    var q2Speed = GetWeaponDamageAtQuality(deepShared, deepQuality);
-                    clone.m_damages.m_pierce = Mathf.Max(clone.m_damages.m_pierce, q2Speed.m_pierce);
-                    if (q2Speed.m_lightning > 0f)
-                        clone.m_damages.m_lightning = Mathf.Max(clone.m_damages.m_lightning, q2Speed.m_lightning);
+                    var crossbowDamages = GetWeaponDamageAtQuality(deepShared, deepQuality);
+                    clone.m_damages.m_pierce = Mathf.Max(clone.m_damages.m_pierce, crossbowDamages.m_pierce);
+                    if (crossbowDamages.m_lightning > 0f)
+                        clone.m_damages.m_lightning = Mathf.Max(clone.m_damages.m_lightning, crossbowDamages.m_lightning);
 
                     if (deepShared.m_startEffect?.m_effectPrefabs != null && deepShared.m_startEffect.m_effectPrefabs.Length > 0)
                         clone.m_startEffect = deepShared.m_startEffect;
@@ -561,7 +561,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                 (itemName.IndexOf("fireball", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                  itemName.IndexOf("clusterbomb", System.StringComparison.OrdinalIgnoreCase) >= 0))
             {
-                var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemData.m_shared);
+                var clone = ShallowCloneSharedData(itemData.m_shared);
                 var attack = clone.m_attack.Clone();
                 if (shared.m_attack.m_attackProjectile != null)
                     attack.m_attackProjectile = shared.m_attack.m_attackProjectile;
@@ -595,7 +595,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             else if (string.Equals(weaponPrefabName, "StaffLightning", System.StringComparison.OrdinalIgnoreCase) &&
                      itemName.IndexOf("icebolt", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemData.m_shared);
+                var clone = ShallowCloneSharedData(itemData.m_shared);
                 var attack = clone.m_attack.Clone();
                 if (shared.m_attack.m_attackProjectile != null)
                     attack.m_attackProjectile = shared.m_attack.m_attackProjectile;
@@ -622,7 +622,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             else if (string.Equals(weaponPrefabName, "StaffIceShards", System.StringComparison.OrdinalIgnoreCase) &&
                      itemName.IndexOf("Mistile", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemData.m_shared);
+                var clone = ShallowCloneSharedData(itemData.m_shared);
                 var attack = clone.m_attack.Clone();
                 if (shared.m_attack.m_attackProjectile != null)
                     attack.m_attackProjectile = shared.m_attack.m_attackProjectile;
@@ -653,7 +653,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             else if (string.Equals(weaponPrefabName, "CrossbowRipperBlood", System.StringComparison.OrdinalIgnoreCase) &&
                      itemName.IndexOf("Arbalest_shoot", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                var clone = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(itemData.m_shared);
+                var clone = ShallowCloneSharedData(itemData.m_shared);
                 var attack = clone.m_attack.Clone();
                 attack.m_attackEitr = 0f;
                 attack.m_attackHealth = 0f;
@@ -685,12 +685,12 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
     /// <summary>Shallow-clones via MemberwiseClone so each item gets its own shared data
     /// (own m_attack slot, m_damages, etc.), leaving other Dvergrs in the world that share
     /// the same prefab untouched.</summary>
-    private static object ShallowCloneSharedData(ItemDrop.ItemData.SharedData shared)
+    private static ItemDrop.ItemData.SharedData ShallowCloneSharedData(ItemDrop.ItemData.SharedData shared)
     {
         // MemberwiseClone is protected on object, hence the reflection call. When it is not found
         // the same instance is returned, and callers then edit the original.
         var method = typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        return method != null ? method.Invoke(shared, null) : shared;
+        return method != null ? (ItemDrop.ItemData.SharedData)method.Invoke(shared, null) : shared;
     }
 
     /// <summary>
@@ -805,8 +805,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
         // used.
         if (body == null)
         {
-            var smrs = root.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            foreach (var smr in smrs)
+            foreach (var smr in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 if (smr != null && smr.name.IndexOf("Body", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 {
@@ -1034,13 +1033,13 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             // Two-pose child (Unloaded + Loaded): show the loaded pose.
             weaponInstance.transform.localPosition = new Vector3(-0.2f * scale, 0.12f * scale, -0.04f * scale);
             weaponInstance.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
-            var stUnloaded = weaponInstance.transform.Find("Unloaded");
-            var stLoaded = weaponInstance.transform.Find("Loaded");
-            if (stLoaded != null)
+            var unloadedStaff = weaponInstance.transform.Find("Unloaded");
+            var loadedStaff = weaponInstance.transform.Find("Loaded");
+            if (loadedStaff != null)
             {
-                stLoaded.gameObject.SetActive(true);
-                if (stUnloaded != null)
-                    stUnloaded.gameObject.SetActive(false);
+                loadedStaff.gameObject.SetActive(true);
+                if (unloadedStaff != null)
+                    unloadedStaff.gameObject.SetActive(false);
             }
         }
         else
@@ -1050,7 +1049,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             weaponInstance.transform.localRotation = Quaternion.identity;
         }
 
-        // THEN enable it and its children
+        // Then enable it and its children
         weaponInstance.SetActive(true);
 
         // Colliders and LOD groups are switched off on the copy, so the model does not collide and
@@ -1085,42 +1084,42 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             // rebuilt.
             if (leftHand != null && leftHand.Find("AshlandsDvergr_LeftWeapon") == null)
             {
-                var shieldPrefab = AshlandsDvergrPlugin.ResolvePrefabByNameOrAssetId("StaffFrostOrbs");
-                var shieldAttach = shieldPrefab != null
-                    ? (shieldPrefab.transform.Find("attach") ?? shieldPrefab.transform.Find("attach_l.hand"))
+                var frostOrbsPrefab = AshlandsDvergrPlugin.ResolvePrefabByNameOrAssetId("StaffFrostOrbs");
+                var frostOrbsAttach = frostOrbsPrefab != null
+                    ? (frostOrbsPrefab.transform.Find("attach") ?? frostOrbsPrefab.transform.Find("attach_l.hand"))
                     : null;
-                if (shieldAttach != null)
+                if (frostOrbsAttach != null)
                 {
-                    var shieldInstance = UnityEngine.Object.Instantiate(shieldAttach.gameObject, leftHand.position, leftHand.rotation);
-                    shieldInstance.name = "AshlandsDvergr_LeftWeapon";
+                    var frostOrbsInstance = UnityEngine.Object.Instantiate(frostOrbsAttach.gameObject, leftHand.position, leftHand.rotation);
+                    frostOrbsInstance.name = "AshlandsDvergr_LeftWeapon";
                     
-                    shieldInstance.transform.SetParent(leftHand, true);
-                    float sScale = shieldInstance.transform.localScale.x;
+                    frostOrbsInstance.transform.SetParent(leftHand, true);
+                    float frostOrbsScale = frostOrbsInstance.transform.localScale.x;
                     // Shrunk to 65% of its own scale. The offset below uses the scale from before
                     // shrinking; e.g. 1.0 gives -0.11 along local Z.
-                    shieldInstance.transform.localScale = Vector3.one * (sScale * 0.65f);
+                    frostOrbsInstance.transform.localScale = Vector3.one * (frostOrbsScale * 0.65f);
                     // Position relative to hand
-                    shieldInstance.transform.localPosition = new Vector3(0.005f * sScale, 0.015f * sScale, -0.11f * sScale);
-                    shieldInstance.transform.localRotation = Quaternion.identity;
-                    shieldInstance.SetActive(true);
+                    frostOrbsInstance.transform.localPosition = new Vector3(0.005f * frostOrbsScale, 0.015f * frostOrbsScale, -0.11f * frostOrbsScale);
+                    frostOrbsInstance.transform.localRotation = Quaternion.identity;
+                    frostOrbsInstance.SetActive(true);
                     
-                    foreach (var collider in shieldInstance.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
-                    foreach (var lod in shieldInstance.GetComponentsInChildren<LODGroup>(true)) lod.enabled = false;
+                    foreach (var collider in frostOrbsInstance.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
+                    foreach (var lod in frostOrbsInstance.GetComponentsInChildren<LODGroup>(true)) lod.enabled = false;
                 }
             }
         }
     }
 
     /// <summary>
-    /// At 3★ (when cool visuals and boss effects are enabled) adds an arcane nova ring around the
-    /// NPC and blood-fire particles on the chest and both hands; otherwise hides them.
+    /// At level 3, which is 2★ (when cool visuals and boss effects are enabled), adds an arcane nova
+    /// ring around the NPC and blood-fire particles on the chest and both hands; otherwise hides them.
     /// </summary>
     private static void Ensure2StarBossEffects(Transform root, VisEquipment visEq, int level, bool coolEnabled, float lightMult)
     {
         // Also needs the boss-effects option. When effects are off, the container and all three
         // blood-fire objects are hidden, not destroyed, so turning them back on only reactivates
         // them.
-        bool show3StarFx = coolEnabled && level >= 3 && AshlandsDvergrPlugin.Enable2StarBossEffects.Value;
+        bool showBossFx = coolEnabled && level >= 3 && AshlandsDvergrPlugin.Enable2StarBossEffects.Value;
 
         var existingRoot = root.Find("AshlandsDvergr_BossFX");
         var leftHand = (visEq != null && visEq.m_leftHand != null)
@@ -1135,7 +1134,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
         var existingRightHand = rightHand != null ? rightHand.Find("AshlandsDvergr_BossHandFX") : null;
         var existingChest = chest != null ? chest.Find("AshlandsDvergr_BossChestFX") : null;
 
-        if (!show3StarFx)
+        if (!showBossFx)
         {
             if (existingRoot != null) existingRoot.gameObject.SetActive(false);
             if (existingHand != null) existingHand.gameObject.SetActive(false);
@@ -1149,11 +1148,11 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
         // the container.
         if (existingRoot == null)
         {
-            var g = new GameObject("AshlandsDvergr_BossFX");
-            g.transform.SetParent(root, false);
-            g.transform.localPosition = Vector3.zero;
-            g.transform.localRotation = Quaternion.identity;
-            bossFxRoot = g.transform;
+            var bossFxObject = new GameObject("AshlandsDvergr_BossFX");
+            bossFxObject.transform.SetParent(root, false);
+            bossFxObject.transform.localPosition = Vector3.zero;
+            bossFxObject.transform.localRotation = Quaternion.identity;
+            bossFxRoot = bossFxObject.transform;
 
             // Tinted arcane ring around the boss
             var ringPrefab = AshlandsDvergrPlugin.ResolvePrefabByNameOrAssetId("fx_DvergerMage_Nova_ring");
@@ -1198,25 +1197,25 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             {
                 bool prev = ZNetView.m_forceDisableInit;
                 ZNetView.m_forceDisableInit = true;
-                GameObject ch;
+                GameObject chestFx;
                 try
                 {
-                    ch = UnityEngine.Object.Instantiate(bloodPrefab, chest.position, chest.rotation);
+                    chestFx = UnityEngine.Object.Instantiate(bloodPrefab, chest.position, chest.rotation);
                 }
                 finally
                 {
                     ZNetView.m_forceDisableInit = prev;
                 }
-                ch.name = "AshlandsDvergr_BossChestFX";
-                ch.transform.SetParent(chest, true);
-                ch.transform.localPosition = Vector3.zero;
-                ch.transform.localRotation = Quaternion.identity;
+                chestFx.name = "AshlandsDvergr_BossChestFX";
+                chestFx.transform.SetParent(chest, true);
+                chestFx.transform.localPosition = Vector3.zero;
+                chestFx.transform.localRotation = Quaternion.identity;
                 // Local scale is set after parenting, so it is relative to the bone; with
                 // hierarchy scaling set in ConfigureBossParticlePrefab, it also scales the
                 // particles.
-                ch.transform.localScale = Vector3.one * 0.0052f;
-                ConfigureBossParticlePrefab(ch, new Color(0.95f, 0.18f, 0.72f, 0.85f), 0.55f);
-                existingChest = ch.transform;
+                chestFx.transform.localScale = Vector3.one * 0.0052f;
+                ConfigureBossParticlePrefab(chestFx, new Color(0.95f, 0.18f, 0.72f, 0.85f), 0.55f);
+                existingChest = chestFx.transform;
             }
             else if (existingChest != null)
             {
@@ -1317,8 +1316,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             r.enabled = false;
         }
 
-        var allPS = fxInstance.GetComponentsInChildren<ParticleSystem>(true);
-        foreach (var ps in allPS)
+        foreach (var ps in fxInstance.GetComponentsInChildren<ParticleSystem>(true))
         {
             string psName = ps.gameObject.name ?? string.Empty;
 
@@ -1420,7 +1418,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
         var renderers = root.GetComponentsInChildren<Renderer>(true);
 
         // Tint for non-body, non-weapon materials
-        Color starRedTarget = coolEnabled
+        Color otherTint = coolEnabled
             ? (level switch
             {
                 2 => new Color(1.28f, 0.88f, 0.55f, 1f),
@@ -1429,7 +1427,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
             })
             : Color.white;
         // Tint for body materials
-        Color starBlueTarget = coolEnabled
+        Color bodyTint = coolEnabled
             ? (level switch
             {
                 2 => new Color(0.88f, 0.92f, 1f, 1f),
@@ -1437,7 +1435,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                 _ => Color.white
             })
             : Color.white;
-        Color starGreenTarget = Color.white; // weapons keep their authored tint
+        Color weaponTint = Color.white; // weapons keep their authored tint
 
         foreach (var r in renderers)
         {
@@ -1489,7 +1487,7 @@ internal class AshlandsDvergrEnhancer : MonoBehaviour
                         OriginalMaterialColors[id] = orig;
                     }
 
-                    var tint = isBodyPart ? starBlueTarget : isWeaponMaterial ? starGreenTarget : starRedTarget;
+                    var tint = isBodyPart ? bodyTint : isWeaponMaterial ? weaponTint : otherTint;
                     m.SetColor("_Color", new Color(orig.r * tint.r, orig.g * tint.g, orig.b * tint.b, orig.a));
                 }
 
