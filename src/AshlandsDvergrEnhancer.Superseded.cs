@@ -218,7 +218,7 @@ namespace AshlandsDvergrMod
                     (itemRef.IndexOf("fireball", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      itemRef.IndexOf("clusterbomb", StringComparison.OrdinalIgnoreCase) >= 0))
                 {
-                    var shared = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(item.m_shared);
+                    var shared = ShallowCloneSharedData(item.m_shared);
                     var atk = shared.m_attack.Clone();
 
                     if (bloodAttack.m_attackProjectile != null)
@@ -261,7 +261,7 @@ namespace AshlandsDvergrMod
                 if (string.Equals(bloodPrefab, "StaffLightning", StringComparison.OrdinalIgnoreCase) &&
                     itemRef.IndexOf("icebolt", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    var shared = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(item.m_shared);
+                    var shared = ShallowCloneSharedData(item.m_shared);
                     var atk = shared.m_attack.Clone();
                     if (bloodAttack.m_attackProjectile != null)
                         atk.m_attackProjectile = bloodAttack.m_attackProjectile;
@@ -292,7 +292,7 @@ namespace AshlandsDvergrMod
                 if (string.Equals(bloodPrefab, "StaffIceShards", StringComparison.OrdinalIgnoreCase) &&
                     itemRef.IndexOf("Mistile", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    var shared = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(item.m_shared);
+                    var shared = ShallowCloneSharedData(item.m_shared);
                     var atk = shared.m_attack.Clone();
                     if (bloodAttack.m_attackProjectile != null)
                         atk.m_attackProjectile = bloodAttack.m_attackProjectile;
@@ -327,7 +327,7 @@ namespace AshlandsDvergrMod
                 if (string.Equals(bloodPrefab, "CrossbowRipperBlood", StringComparison.OrdinalIgnoreCase) &&
                     itemRef.IndexOf("Arbalest_shoot", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    var shared = (ItemDrop.ItemData.SharedData)ShallowCloneSharedData(item.m_shared);
+                    var shared = ShallowCloneSharedData(item.m_shared);
                     var atk = shared.m_attack.Clone();
                     atk.m_attackEitr = 0f;
                     atk.m_attackHealth = 0f;
@@ -346,11 +346,11 @@ namespace AshlandsDvergrMod
             }
         }
 
-        private static object ShallowCloneSharedData(ItemDrop.ItemData.SharedData shared)
+        private static ItemDrop.ItemData.SharedData ShallowCloneSharedData(ItemDrop.ItemData.SharedData shared)
         {
             var clone = typeof(object).GetMethod("MemberwiseClone",
                 BindingFlags.NonPublic | BindingFlags.Instance);
-            return clone != null ? clone.Invoke(shared, null) : shared;
+            return clone != null ? (ItemDrop.ItemData.SharedData)clone.Invoke(shared, null) : shared;
         }
 
         internal void ApplyCoolVisuals(bool fromLevelEffects = false)

@@ -265,8 +265,7 @@ namespace AshlandsDvergrMod
             try
             {
                 Log.LogInfo("Text config file modified on disk. Reloading settings...");
-                var plugin = (AshlandsDvergrPlugin)BepInEx.Bootstrap.Chainloader.PluginInfos[PluginGuid].Instance;
-                plugin.Config.Reload();
+                BepInEx.Bootstrap.Chainloader.PluginInfos[PluginGuid].Instance.Config.Reload();
             }
             catch (Exception ex)
             {
@@ -520,29 +519,29 @@ namespace AshlandsDvergrMod
 
         internal static void EnsureVisualStarSetups(Character ch)
         {
-            LevelEffects le = ch.GetComponentInChildren<LevelEffects>();
-            if (le == null || le.m_levelSetups == null) return;
+            LevelEffects levelEffects = ch.GetComponentInChildren<LevelEffects>();
+            if (levelEffects == null || levelEffects.m_levelSetups == null) return;
 
             if (EnableCoolVisuals.Value)
             {
-                le.m_mainRender = null; // Do not interfere: keep original textures and materials
+                levelEffects.m_mainRender = null; // Do not interfere: keep original textures and materials
             }
             else
             {
-                if (le.m_mainRender == null)
+                if (levelEffects.m_mainRender == null)
                 {
-                    le.m_mainRender = ch.GetComponentInChildren<SkinnedMeshRenderer>();
+                    levelEffects.m_mainRender = ch.GetComponentInChildren<SkinnedMeshRenderer>();
                 }
             }
 
-            float s1 = Mathf.Max(1.0f, VisualScale1Star.Value);
-            float s2 = Mathf.Max(s1, VisualScale2Star.Value);
+            float scale1 = Mathf.Max(1.0f, VisualScale1Star.Value);
+            float scale2 = Mathf.Max(scale1, VisualScale2Star.Value);
 
-            if (le.m_levelSetups.Count == 0)
+            if (levelEffects.m_levelSetups.Count == 0)
             {
-                le.m_levelSetups.Add(new LevelEffects.LevelSetup
+                levelEffects.m_levelSetups.Add(new LevelEffects.LevelSetup
                 {
-                    m_scale = s1,
+                    m_scale = scale1,
                     m_hue = 0f,
                     m_saturation = 0f,
                     m_value = 0f,
@@ -551,31 +550,31 @@ namespace AshlandsDvergrMod
             }
             else
             {
-                le.m_levelSetups[0].m_scale = s1;
-                le.m_levelSetups[0].m_hue = 0f;
-                le.m_levelSetups[0].m_saturation = 0f;
-                le.m_levelSetups[0].m_value = 0f;
-                le.m_levelSetups[0].m_setEmissiveColor = false;
+                levelEffects.m_levelSetups[0].m_scale = scale1;
+                levelEffects.m_levelSetups[0].m_hue = 0f;
+                levelEffects.m_levelSetups[0].m_saturation = 0f;
+                levelEffects.m_levelSetups[0].m_value = 0f;
+                levelEffects.m_levelSetups[0].m_setEmissiveColor = false;
             }
 
-            if (le.m_levelSetups.Count == 1)
+            if (levelEffects.m_levelSetups.Count == 1)
             {
-                le.m_levelSetups.Add(new LevelEffects.LevelSetup
+                levelEffects.m_levelSetups.Add(new LevelEffects.LevelSetup
                 {
-                    m_scale = s2,
+                    m_scale = scale2,
                     m_hue = 0f,
                     m_saturation = 0f,
                     m_value = 0f,
                     m_setEmissiveColor = false
                 });
             }
-            else if (le.m_levelSetups.Count >= 2)
+            else if (levelEffects.m_levelSetups.Count >= 2)
             {
-                le.m_levelSetups[1].m_scale = s2;
-                le.m_levelSetups[1].m_hue = 0f;
-                le.m_levelSetups[1].m_saturation = 0f;
-                le.m_levelSetups[1].m_value = 0f;
-                le.m_levelSetups[1].m_setEmissiveColor = false;
+                levelEffects.m_levelSetups[1].m_scale = scale2;
+                levelEffects.m_levelSetups[1].m_hue = 0f;
+                levelEffects.m_levelSetups[1].m_saturation = 0f;
+                levelEffects.m_levelSetups[1].m_value = 0f;
+                levelEffects.m_levelSetups[1].m_setEmissiveColor = false;
             }
         }
 
@@ -1359,12 +1358,12 @@ namespace AshlandsDvergrMod
                 }
 
                 // Diagnostic: LevelEffects
-                var le = dvergerPrefab.GetComponentInChildren<LevelEffects>(true);
-                if (le != null && le.m_levelSetups != null)
+                var levelEffects = dvergerPrefab.GetComponentInChildren<LevelEffects>(true);
+                if (levelEffects != null && levelEffects.m_levelSetups != null)
                 {
-                    for (int lvl = 0; lvl < le.m_levelSetups.Count; lvl++)
+                    for (int lvl = 0; lvl < levelEffects.m_levelSetups.Count; lvl++)
                     {
-                        var setup = le.m_levelSetups[lvl];
+                        var setup = levelEffects.m_levelSetups[lvl];
                         Log.LogInfo($"[Prefab LevelSetup {lvl}] scale={setup.m_scale}, hue={setup.m_hue}, sat={setup.m_saturation}, val={setup.m_value}, setEmissive={setup.m_setEmissiveColor}, emissive={setup.m_emissiveColor}, enableObj={setup.m_enableObject?.name}");
                     }
                 }
