@@ -137,15 +137,15 @@ namespace AshlandsDvergrMod
             if (_auraLight != null && _auraLight.enabled)
             {
                 // Subtle flicker on forge fire only.
-                float n = Mathf.PerlinNoise(Time.time * 3.5f, _noiseSeed);
-                _auraLight.intensity = _baseLightIntensity * (0.85f + 0.3f * n);
+                float noise = Mathf.PerlinNoise(Time.time * 3.5f, _noiseSeed);
+                _auraLight.intensity = _baseLightIntensity * (0.85f + 0.3f * noise);
             }
 
             if (_nview == null || !_nview.IsValid() || !_nview.IsOwner())
                 return;
 
-            float pct = AshlandsDvergrPlugin.PassiveHealPercentPerTick.Value;
-            if (pct <= 0f)
+            float healPercent = AshlandsDvergrPlugin.PassiveHealPercentPerTick.Value;
+            if (healPercent <= 0f)
                 return;
 
             float interval = Mathf.Max(1f, AshlandsDvergrPlugin.PassiveHealIntervalSeconds.Value);
@@ -159,7 +159,7 @@ namespace AshlandsDvergrMod
             if (health <= 0f || health >= maxHealth)
                 return;
 
-            float healAmount = maxHealth * (pct / 100f);
+            float healAmount = maxHealth * (healPercent / 100f);
             _character.Heal(healAmount, false);
         }
 
@@ -393,26 +393,26 @@ namespace AshlandsDvergrMod
                     return true;
             }
 
-            string rn = r.name ?? string.Empty;
-            string mn = m != null ? m.name ?? string.Empty : string.Empty;
-            if (rn.IndexOf("Arbalest", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                rn.IndexOf("Staff", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                rn.IndexOf("Crossbow", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                mn.IndexOf("Arbalest", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                mn.IndexOf("Staff", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                mn.IndexOf("Crossbow", StringComparison.OrdinalIgnoreCase) >= 0)
+            string rName = r.name ?? string.Empty;
+            string mName = m != null ? m.name ?? string.Empty : string.Empty;
+            if (rName.IndexOf("Arbalest", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                rName.IndexOf("Staff", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                rName.IndexOf("Crossbow", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                mName.IndexOf("Arbalest", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                mName.IndexOf("Staff", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                mName.IndexOf("Crossbow", StringComparison.OrdinalIgnoreCase) >= 0)
                 return true;
 
             Transform cursor = r.transform;
             while (cursor != null)
             {
-                string n = cursor.name ?? string.Empty;
-                if (n.IndexOf("Hand", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    n.IndexOf("BackBow", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    n.IndexOf("BackMelee", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    n.IndexOf("BackTool", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    n.IndexOf("attach_Dverger", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    n.IndexOf("AshlandsDvergr_BloodWeapon", StringComparison.OrdinalIgnoreCase) >= 0)
+                string pName = cursor.name ?? string.Empty;
+                if (pName.IndexOf("Hand", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    pName.IndexOf("BackBow", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    pName.IndexOf("BackMelee", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    pName.IndexOf("BackTool", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    pName.IndexOf("attach_Dverger", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    pName.IndexOf("AshlandsDvergr_BloodWeapon", StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
                 cursor = cursor.parent;
             }
@@ -608,7 +608,7 @@ namespace AshlandsDvergrMod
 
         private static void Ensure2StarBossEffects(Transform root, VisEquipment visEq, int level, bool coolEnabled, float lightMult)
         {
-            bool use = coolEnabled && level >= 3 && AshlandsDvergrPlugin.Enable2StarBossEffects.Value;
+            bool showBossFx = coolEnabled && level >= 3 && AshlandsDvergrPlugin.Enable2StarBossEffects.Value;
             Transform existing = root.Find("AshlandsDvergr_BossFX");
 
             Transform leftHand = visEq != null && visEq.m_leftHand != null
@@ -623,7 +623,7 @@ namespace AshlandsDvergrMod
             Transform handFxRight = rightHand != null ? rightHand.Find("AshlandsDvergr_BossHandFX") : null;
             Transform chestFx = chest != null ? chest.Find("AshlandsDvergr_BossChestFX") : null;
 
-            if (!use)
+            if (!showBossFx)
             {
                 if (existing != null)
                     existing.gameObject.SetActive(false);
@@ -830,17 +830,17 @@ namespace AshlandsDvergrMod
                     tintColor,
                     new Color(1f, 0.22f, 0.42f, tintColor.a * 0.85f));
 
-                var em = ps.emission;
-                em.rateOverTimeMultiplier *= 0.7f;
-                for (int b = 0; b < em.burstCount; b++)
+                var emission = ps.emission;
+                emission.rateOverTimeMultiplier *= 0.7f;
+                for (int bi = 0; bi < emission.burstCount; bi++)
                 {
-                    var burst = em.GetBurst(b);
+                    var burst = emission.GetBurst(bi);
                     burst.time = 0f;
                     burst.count = new ParticleSystem.MinMaxCurve(Mathf.Min(6f, Mathf.Max(2f, burst.count.constant * 0.35f)));
                     burst.cycleCount = 0;
                     burst.repeatInterval = 0.85f;
                     burst.probability = 1f;
-                    em.SetBurst(b, burst);
+                    emission.SetBurst(bi, burst);
                 }
 
                 ps.Clear(false);
@@ -976,9 +976,9 @@ namespace AshlandsDvergrMod
                     Transform weaponLight = r.transform.Find("AshlandsDvergr_WeaponGlow");
                     if (weaponLight != null)
                     {
-                        var l = weaponLight.GetComponent<Light>();
-                        if (l != null)
-                            l.enabled = false;
+                        var glowLight = weaponLight.GetComponent<Light>();
+                        if (glowLight != null)
+                            glowLight.enabled = false;
                     }
                 }
             }

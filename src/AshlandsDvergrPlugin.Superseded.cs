@@ -600,13 +600,13 @@ namespace AshlandsDvergrMod
 
             if (ZNetScene.instance != null)
             {
-                GameObject p = ZNetScene.instance.GetPrefab(prefabName);
-                if (p != null) return p;
+                GameObject byName = ZNetScene.instance.GetPrefab(prefabName);
+                if (byName != null) return byName;
             }
             if (ObjectDB.instance != null)
             {
-                GameObject p = ObjectDB.instance.GetItemPrefab(prefabName);
-                if (p != null) return p;
+                GameObject itemPrefab = ObjectDB.instance.GetItemPrefab(prefabName);
+                if (itemPrefab != null) return itemPrefab;
             }
 
             if (CachedSoftRefPrefabs.TryGetValue(prefabName, out GameObject cached) && cached != null) return cached;
@@ -636,16 +636,16 @@ namespace AshlandsDvergrMod
                 }
             }
 
-            if (!string.IsNullOrEmpty(assetIdHex) && SoftReferenceableAssets.AssetID.TryParse(assetIdHex, out SoftReferenceableAssets.AssetID aid))
+            if (!string.IsNullOrEmpty(assetIdHex) && SoftReferenceableAssets.AssetID.TryParse(assetIdHex, out SoftReferenceableAssets.AssetID assetId))
             {
                 try
                 {
-                    var sr = new SoftReferenceableAssets.SoftReference<GameObject>(aid);
-                    sr.Load();
-                    if (sr.Asset != null)
+                    var softRef = new SoftReferenceableAssets.SoftReference<GameObject>(assetId);
+                    softRef.Load();
+                    if (softRef.Asset != null)
                     {
-                        CachedSoftRefPrefabs[prefabName] = sr.Asset;
-                        return sr.Asset;
+                        CachedSoftRefPrefabs[prefabName] = softRef.Asset;
+                        return softRef.Asset;
                     }
                 }
                 catch { }
@@ -1369,10 +1369,10 @@ namespace AshlandsDvergrMod
                 }
 
                 // Diagnostic: VisEquipment
-                var ve = dvergerPrefab.GetComponent<VisEquipment>();
-                if (ve != null)
+                var prefabVisEquipment = dvergerPrefab.GetComponent<VisEquipment>();
+                if (prefabVisEquipment != null)
                 {
-                    Log.LogInfo($"[Prefab VisEquipment] rightHand={ve.m_rightHand?.name}, leftHand={ve.m_leftHand?.name}, helmet={ve.m_helmet?.name}, backBow={ve.m_backBow?.name}");
+                    Log.LogInfo($"[Prefab VisEquipment] rightHand={prefabVisEquipment.m_rightHand?.name}, leftHand={prefabVisEquipment.m_leftHand?.name}, helmet={prefabVisEquipment.m_helmet?.name}, backBow={prefabVisEquipment.m_backBow?.name}");
                 }
 
                 // Hierarchy dump for equipped items
@@ -1413,8 +1413,8 @@ namespace AshlandsDvergrMod
                 string[] variantTypes = { "DvergerAshlands", "DvergerMageFire", "DvergerMageIce", "DvergerMageSupport" };
                 foreach (var variant in variantTypes)
                 {
-                    GameObject vp = AshlandsDvergrPlugin.ResolvePrefabByNameOrAssetId(variant);
-                    if (vp == null) continue;
+                    GameObject spawnPrefab = AshlandsDvergrPlugin.ResolvePrefabByNameOrAssetId(variant);
+                    if (spawnPrefab == null) continue;
 
                     // Instantiate test instance of prefab to verify attack settings and damage scaling math
                     bool prev = ZNetView.m_forceDisableInit;
@@ -1424,7 +1424,7 @@ namespace AshlandsDvergrMod
                     {
                         AshlandsDvergrPlugin.InsideConsoleSpawn = true;
                         AshlandsDvergrPlugin.ConsoleExplicitLevel = 3; // test at 2 star
-                        testInstance = UnityEngine.Object.Instantiate(vp, stagingPos + new Vector3(0, 20, 0), Quaternion.identity);
+                        testInstance = UnityEngine.Object.Instantiate(spawnPrefab, stagingPos + new Vector3(0, 20, 0), Quaternion.identity);
                         Character ch = testInstance.GetComponent<Character>();
                         Humanoid hum = testInstance.GetComponent<Humanoid>();
                         if (ch != null)
@@ -1494,8 +1494,8 @@ namespace AshlandsDvergrMod
                     visualInstance.transform.localPosition = new Vector3(spacingX[v], 0f, 0f);
                     visualInstance.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
 
-                    float s = (lvl == 2) ? AshlandsDvergrPlugin.VisualScale1Star.Value : (lvl == 1 ? 1f : AshlandsDvergrPlugin.VisualScale2Star.Value);
-                    visualInstance.transform.localScale = Vector3.one * s;
+                    float scale = (lvl == 2) ? AshlandsDvergrPlugin.VisualScale1Star.Value : (lvl == 1 ? 1f : AshlandsDvergrPlugin.VisualScale2Star.Value);
+                    visualInstance.transform.localScale = Vector3.one * scale;
 
                     VisEquipment variantVe = variantPrefab.GetComponent<VisEquipment>();
                     string rightHandName = variantVe?.m_rightHand != null ? variantVe.m_rightHand.name : "RightHand_Attach";
@@ -1587,14 +1587,14 @@ namespace AshlandsDvergrMod
                 cam.nearClipPlane = 0.1f;
                 cam.farClipPlane = 50f;
 
-                int w = 1600, h = 900;
-                RenderTexture rt = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32);
+                int width = 1600, height = 900;
+                RenderTexture rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32);
                 cam.targetTexture = rt;
                 cam.Render();
 
                 RenderTexture.active = rt;
-                Texture2D tex = new Texture2D(w, h, TextureFormat.RGB24, false);
-                tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+                Texture2D tex = new Texture2D(width, height, TextureFormat.RGB24, false);
+                tex.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 tex.Apply();
                 RenderTexture.active = null;
 
